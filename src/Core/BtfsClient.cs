@@ -133,6 +133,16 @@ internal static class Btfs
         _ => false,
     };
 
+    /// <summary>특수 PD 여부 — 목록에 999999(전체) 또는 같은 pd가 있으면 true.</summary>
+    public static bool IsSpecialPds(string mi, int[] magicPds)
+    {
+        // A non-numeric mi or one below 1 never matches, even when 999999 is in the list.
+        if (!int.TryParse(mi, out var pd) || pd < 1) return false;
+        foreach (var m in magicPds)
+            if (m == 999999 || m == pd) return true;
+        return false;
+    }
+
     /// <summary>
     /// Unlisted codes fall back to the generic category label rather than failing.
     /// </summary>

@@ -191,7 +191,7 @@ public sealed class HttpTransport
     // Returns the files of the in-flight upload (empty if none / on any error).
     public async Task<System.Collections.Generic.List<IntentFile>> FetchUploadIntentAsync(
         string webHost, string user, string userPass, string pi, string mi,
-        string idx, CancellationToken ct)
+        string idx, CancellationToken ct = default)
     {
         var files = new System.Collections.Generic.List<IntentFile>();
         try
@@ -231,7 +231,7 @@ public sealed class HttpTransport
 
     // Consumes (DELETEs) the upload intent. Best-effort.
     public async Task ConsumeUploadIntentAsync(string webHost, string user, string userPass,
-        string pi, string mi, string idx, CancellationToken ct)
+        string pi, string mi, string idx, CancellationToken ct = default)
     {
         try
         {
@@ -297,7 +297,7 @@ public sealed class HttpTransport
     public async Task<int> PostThumbsAsync(string webHost, string user, string userPass,
         string pi, string mi, string idx, long af,
         System.Collections.Generic.IReadOnlyList<MediaConvert.FrameShot> frames,
-        string metaJson, CancellationToken ct)
+        string metaJson, CancellationToken ct = default)
     {
         var url = $"https://{webHost}/action/pc_thumbs.do";
         // Disposing the multipart content also disposes each frame's StreamContent and the file

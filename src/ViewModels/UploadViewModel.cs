@@ -712,7 +712,7 @@ public sealed class UploadViewModel : TransferViewModelBase
         // matching target never runs the scan.
         if (_btfs is not { Enabled: true }) return ("", null);      // 검사 꺼짐 — 제한 없음
         if (!_btfs.Available) throw new InvalidOperationException("DRM 모듈 초기화 실패: " + _btfs.InitError);
-        if (IsSpecialPds(t.Mi, _magicPds))
+        if (Btfs.IsSpecialPds(t.Mi, _magicPds))
         {
             Log.Info("upload btfs skip (special PDS mi=" + t.Mi + "): " + u.Name);
             return ("", null);   // 특수 PD — 검사하지 않는다
@@ -744,16 +744,6 @@ public sealed class UploadViewModel : TransferViewModelBase
 
     private BtfsDecision RunUploadCheck(string sourcePath, string user, int bbsIdx, string title) =>
         _btfs!.UploadCheck(sourcePath, user, bbsIdx, title);
-
-    /// <summary>특수 PD 여부 — 목록에 999999(전체) 또는 같은 pd가 있으면 true.</summary>
-    private static bool IsSpecialPds(string mi, int[] magicPds)
-    {
-        // A non-numeric mi or one below 1 never matches, even when 999999 is in the list.
-        if (!int.TryParse(mi, out var pd) || pd < 1) return false;
-        foreach (var m in magicPds)
-            if (m == 999999 || m == pd) return true;
-        return false;
-    }
 
     protected override async Task OnBlockedAsync(TransferItem item, BtfsBlockedException ex)
     {
