@@ -20,13 +20,6 @@ public class DrmTests
         e.DownloadAsync(m.Files[i], m.UserId, m.UserPass, m.FpVersion, Site.Server.Host, new Progress<long>(), default);
 
     [Fact]
-    public void Stand_in_module_initializes()
-    {
-        var btfs = Site.Btfs();
-        Assert.True(btfs.Available, btfs.InitError);
-    }
-
-    [Fact]
     public async Task Listed_file_is_blocked_before_its_bytes_and_a_changed_file_after_them()
     {
         Site.Serve("drm-name.bin", 4000);
@@ -40,6 +33,10 @@ public class DrmTests
         Assert.Equal(("저작권", Btfs.BAN), (before.Category, before.Code));
         Assert.False(File.Exists(Path.Combine(dir, "drm-name.bin")));
         Assert.DoesNotContain(Site.Server.Posts("pc_download.do"), p => p.GetValueOrDefault("cIndex") == m.Files[0].CIndex);
+        await BlockReportClient.ReportAsync(Site.Server.Host, m.UserId, m.UserPass, before, "down");
+        var report = Site.Server.Posts("pc_blocked.do").Single(p => p["u"] == m.UserId);
+        Assert.Equal(("ban", m.Files[0].Md5Sum, "down", Path.Combine(dir, "drm-name.bin")),
+                     (report["code"], report["hash"], report["flow"], report["path"]));
 
         var after = await Assert.ThrowsAsync<BtfsBlockedException>(() => Get(engine, m, 1));
         Assert.Equal("음란물", after.Category);

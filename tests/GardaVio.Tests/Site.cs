@@ -67,6 +67,7 @@ internal static class Site
     {
         var b = new BtfsService(true);
         b.Initialize();
+        Assert.True(b.Available, b.InitError);
         return b;
     }
 

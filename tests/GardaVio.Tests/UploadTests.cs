@@ -47,7 +47,7 @@ public class UploadTests
             var bytes = File.ReadAllBytes(path);
             var r = Site.Server.Registrations.Single(x => x.Idx == "501" && x.FileName == Path.GetFileName(path));
             Assert.Equal(bytes, File.ReadAllBytes(r.StoredPath));
-            Assert.Equal((Site.Md5(bytes), Site.Md5(bytes[..Math.Min(bytes.Length, 1 << 20)])), (r.Md5, r.Hash1m));
+            Assert.Equal((Site.Md5(bytes), Site.Md5(bytes[..Math.Min(bytes.Length, 1 << 20)])), (r.Form["md5"], r.Form["hash_1m"]));
         }
         Assert.Equal("올림 2/2", vm.Summary);
     }
