@@ -31,6 +31,8 @@ public sealed class BtfsDecision : IDisposable
     public int NumFiles => _result.iNumOfFiles;
     public string FilteringKey => _result.szFilteringKey ?? "";
     public int FirstFileKind => FirstFile()?.iFileKind ?? 0;
+    /// <summary>넘겨준 파일 키, 없으면(파일 검사) 모듈이 구한 키.</summary>
+    private string FileKey => string.IsNullOrEmpty(_fileKey) ? _result.szFileKey ?? "" : _fileKey;
 
     private FileInfoW? FirstFile() =>
         _result.pFiles != 0 && _result.iNumOfFiles > 0 ? Marshal.PtrToStructure<FileInfoW>(_result.pFiles) : null;
@@ -46,7 +48,7 @@ public sealed class BtfsDecision : IDisposable
         {
             Code = Code,
             LogId = _result.llLogId,
-            FileKey = string.IsNullOrEmpty(_fileKey) ? _result.szFileKey ?? "" : _fileKey,
+            FileKey = FileKey,
             FilteringKey = FilteringKey,
             KocscLog = _result.szKocscLog ?? "",
         }
@@ -62,7 +64,7 @@ public sealed class BtfsDecision : IDisposable
 
     public int BuyComplete(string dealCode) => _service.BuyComplete(ref _result, _user, dealCode);
     public int BuyCancel() => _service.BuyCancel(ref _result, _user);
-    public int DownComplete() => _service.DownComplete(string.IsNullOrEmpty(_fileKey) ? _result.szFileKey ?? "" : _fileKey, _user);
+    public int DownComplete() => _service.DownComplete(FileKey, _user);
 
     public void Dispose()
     {
