@@ -202,7 +202,7 @@ public sealed class DownloadViewModel : TransferViewModelBase
     {
         try
         {
-            var key = Registry.CurrentUser.OpenSubKey(RegPath);
+            using var key = Registry.CurrentUser.OpenSubKey(RegPath);
             if (key?.GetValue("DownloadPath") is string d)
             {
                 if (IsUsableDir(d)) return d;
@@ -210,7 +210,7 @@ public sealed class DownloadViewModel : TransferViewModelBase
                 Log.Error("saved download path is invalid, falling back to default: [" + d + "]");
                 // The broken value is replaced in the registry so the warning is not logged on
                 // every launch.
-                try { Registry.CurrentUser.CreateSubKey(RegPath)?.SetValue("DownloadPath", DefaultDir()); } catch { }
+                try { using var created = Registry.CurrentUser.CreateSubKey(RegPath); created?.SetValue("DownloadPath", DefaultDir()); } catch { }
             }
         }
         catch { } // 레지스트리 읽기 실패도 기본 폴더로 대체

@@ -450,11 +450,12 @@ public sealed class UploadViewModel : TransferViewModelBase
     {
         var u = (UploadItem)item;
         var t = u.Target;
-        if (t == null || _session == null)
+        if (_session == null)
         {
             await SimulateAsync(u, progress, ct);
             return;
         }
+        if (t == null) throw new InvalidOperationException("업로드 대상을 불러오지 못했습니다: " + u.Name);
         string user = _session.User;
         string pass = _session.Cred;
         string filterKey = "";

@@ -132,6 +132,22 @@ public class UploadTests
     }
 
     [Fact]
+    public async Task File_without_a_loaded_target_fails_and_nothing_is_registered()
+    {
+        var user = Site.NewId("up");
+        Site.Server.AddUser(user, "pw");
+        var vm = Vm(new DownloadSession(Site.Server.Host, user, "no-such-job", "pw"));
+        await vm.LoadAsync();
+        Assert.Equal("(불러오기 실패)", vm.TargetTitle);
+        vm.AddFiles(new[] { Local(Path.Combine(Site.Root, "no-target"), "orphan.bin", 100) });
+
+        await vm.StartAsync();
+
+        Assert.True(vm.Files[0].IsError);
+        Assert.DoesNotContain(Site.Server.Registrations, r => r.FileName == "orphan.bin");
+    }
+
+    [Fact]
     public async Task Listed_upload_is_blocked_and_reported_and_an_unlisted_one_carries_its_filtering_key()
     {
         var user = Site.NewId("up");
