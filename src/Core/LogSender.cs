@@ -16,7 +16,7 @@ public static class LogSender
     /// <summary>
     /// The limit counts UTF-16 chars of the combined text, not bytes.
     /// </summary>
-    private const int TailBytes = 256 * 1024;   // server-side payload stays sane regardless of log size
+    private const int TailChars = 256 * 1024;   // server-side payload stays sane regardless of log size
 
     public static async Task<string> SendAsync(string host, string userId, string note, bool auto = false)
     {
@@ -56,7 +56,7 @@ public static class LogSender
         var s = sb.ToString();
         // Keeps the newest part: the last 256K chars of the rotated file followed by the current
         // file.
-        return s.Length <= TailBytes ? s : s[^TailBytes..];
+        return s.Length <= TailChars ? s : s[^TailChars..];
     }
 
     private static string SafeRead(string p)

@@ -724,8 +724,8 @@ public sealed class UploadViewModel : TransferViewModelBase
             return ("", null);
         }
         // A non-numeric Idx becomes 0 instead of throwing.
-        int poison = int.TryParse(t.Idx, out var pi) ? pi : 0;
-        using var r = RunUploadCheck(u.SourcePath!, user, poison, t.Title);
+        int idx = int.TryParse(t.Idx, out var i) ? i : 0;
+        using var r = RunUploadCheck(u.SourcePath!, user, idx, t.Title);
         Log.Info($"btfs UploadFileCheck code={r.Code} kind={r.FirstFileKind} upMode={_upMode} pass={t.PassLevel} n={r.NumFiles} file={u.Name}");
         // -2000(미적용)은 허용한다.
         if (r.Code == -2000)
