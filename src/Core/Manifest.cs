@@ -17,7 +17,7 @@ public sealed class Manifest
     /// <summary>
     /// 29999 is used when the manifest gives no port.
     /// </summary>
-    public int Port = 29999;
+    public int Port = FreepopClient.DefaultPort;
     public string FpVersion = "";
     public string UserPass = "";        // hashed password; never displayed
     public List<ManifestFile> Files = new();
