@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -25,13 +26,13 @@ public sealed class HttpTransport
     {
         // The timeout is infinite because large downloads and 256MB upload chunks can run far
         // longer than the default; cancellation goes through the token instead.
-        _http = http ?? new HttpClient { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
+        _http = http ?? new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
     }
 
     // Each POST's url-encoded form is local, so the content is disposed after
     // the response.
     private async Task<string> PostRawAsync(string webHost,
-        System.Collections.Generic.Dictionary<string, string> form,
+        Dictionary<string, string> form,
         string endpoint, CancellationToken ct)
     {
         // webHost is used as given, so it must be a bare host without a scheme.
@@ -49,7 +50,7 @@ public sealed class HttpTransport
     /// parser by passing the endpoint.
     /// </summary>
     private async Task<PcDownloadResult> PostAsync(string webHost,
-        System.Collections.Generic.Dictionary<string, string> form,
+        Dictionary<string, string> form,
         CancellationToken ct, string endpoint = "pc_download.do") =>
         Parse(await PostRawAsync(webHost, form, endpoint, ct));
 
@@ -60,7 +61,7 @@ public sealed class HttpTransport
     public Task<PcDownloadResult> RequestDrmModeAsync(string webHost, string user,
         string userPass, CancellationToken ct) =>
         PostAsync(webHost,
-            new System.Collections.Generic.Dictionary<string, string>
+            new Dictionary<string, string>
             {
                 ["u"] = user, ["c"] = userPass, ["mode"] = "1",
             }, ct);
@@ -73,7 +74,7 @@ public sealed class HttpTransport
         string user, string userPass, string filteringKey, int downCheckCode,
         CancellationToken ct) =>
         PostAsync(webHost,
-            new System.Collections.Generic.Dictionary<string, string>
+            new Dictionary<string, string>
             {
                 ["u"] = user, ["c"] = userPass,
                 ["pi"] = file.ClubId, ["mi"] = file.Mi, ["idx"] = file.Idx,
@@ -114,7 +115,7 @@ public sealed class HttpTransport
         if (logId <= 0) return;
         // Speed uses the invariant culture so the decimal separator is always '.', e.g. 1234.5
         // becomes "1234.50".
-        var r = await PostAsync(webHost, new System.Collections.Generic.Dictionary<string, string>
+        var r = await PostAsync(webHost, new Dictionary<string, string>
         {
             ["u"] = user, ["c"] = userPass,
             ["logid"] = logId.ToString(),
@@ -125,7 +126,7 @@ public sealed class HttpTransport
     }
 
     public async Task DownloadAsync(string url, string localPath, long size,
-        long resume, System.IProgress<long> progress, CancellationToken ct)
+        long resume, IProgress<long> progress, CancellationToken ct)
     {
         using var req = new HttpRequestMessage(HttpMethod.Get, url);
         if (resume > 0)
@@ -167,7 +168,7 @@ public sealed class HttpTransport
         string filename, long filesize, CancellationToken ct)
     {
         var json = await PostRawAsync(webHost,
-            new System.Collections.Generic.Dictionary<string, string>
+            new Dictionary<string, string>
             {
                 ["u"] = user, ["c"] = userPass,
                 ["pi"] = pi, ["mi"] = mi, ["idx"] = idx, ["fsid"] = fsid,
@@ -189,11 +190,11 @@ public sealed class HttpTransport
 
     // GET /action/pc_upload_intent.do?u=&c=&pi=&mi=&idx=
     // Returns the files of the in-flight upload (empty if none / on any error).
-    public async Task<System.Collections.Generic.List<IntentFile>> FetchUploadIntentAsync(
+    public async Task<List<IntentFile>> FetchUploadIntentAsync(
         string webHost, string user, string userPass, string pi, string mi,
         string idx, CancellationToken ct = default)
     {
-        var files = new System.Collections.Generic.List<IntentFile>();
+        var files = new List<IntentFile>();
         try
         {
             using var resp = await _http.GetAsync(IntentUrl(webHost, user, userPass, pi, mi, idx), ct);
@@ -260,7 +261,7 @@ public sealed class HttpTransport
         string md5, string hash1m, long filesize,
         string filteringKey, UploadCpInfo cp, CancellationToken ct)
     {
-        var form = new System.Collections.Generic.Dictionary<string, string>
+        var form = new Dictionary<string, string>
         {
             ["u"] = user, ["c"] = userPass,
             ["pi"] = pi, ["mi"] = mi, ["idx"] = idx, ["fsid"] = fsid,
@@ -296,7 +297,7 @@ public sealed class HttpTransport
     // frames (JPEG) plus the meta json. Returns the response id.
     public async Task<int> PostThumbsAsync(string webHost, string user, string userPass,
         string pi, string mi, string idx, long af,
-        System.Collections.Generic.IReadOnlyList<MediaConvert.FrameShot> frames,
+        IReadOnlyList<MediaConvert.FrameShot> frames,
         string metaJson, CancellationToken ct = default)
     {
         var url = $"https://{webHost}/action/pc_thumbs.do";
@@ -325,7 +326,7 @@ public sealed class HttpTransport
     // upsizeUrl returns the bytes the server already holds, so an interrupted
     // upload continues where it left off.
     public async Task UploadAsync(string putUrl, string upsizeUrl, string sourcePath,
-        System.IProgress<long> progress, CancellationToken ct)
+        IProgress<long> progress, CancellationToken ct)
     {
         long have = 0;
         // The file length is read once; bytes appended to the source later are not uploaded.
@@ -394,7 +395,7 @@ public sealed class HttpTransport
             DealCode = GetStr(root, "dealCode"),
             SellPrice = GetInt(root, "sellPrice"),
             MagicPds = GetStr(root, "magicPds").Split(',',
-                    System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries)
+                    StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                 .Select(s => int.TryParse(s, out var v) ? v : -1)
                 .Where(v => v >= 0).ToArray(),
         };
@@ -430,11 +431,11 @@ public sealed class HttpTransport
         private readonly Stream _src;
         private readonly long _baseOffset;
         private readonly long _len;
-        private readonly System.IProgress<long> _progress;
+        private readonly IProgress<long> _progress;
         private readonly CancellationToken _ct;
 
         public ProgressStreamContent(Stream src, long baseOffset, long len,
-            System.IProgress<long> p, CancellationToken ct)
+            IProgress<long> p, CancellationToken ct)
         {
             _src = src; _baseOffset = baseOffset; _len = len; _progress = p; _ct = ct;
             // Setting the length sends a Content-Length header, so the request is not

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -63,10 +64,10 @@ public static class LogSender
     {
         try
         {
-            if (!System.IO.File.Exists(p)) return "";
-            using var fs = new System.IO.FileStream(p, System.IO.FileMode.Open,
-                System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
-            using var r = new System.IO.StreamReader(fs);
+            if (!File.Exists(p)) return "";
+            using var fs = new FileStream(p, FileMode.Open,
+                FileAccess.Read, FileShare.ReadWrite);
+            using var r = new StreamReader(fs);
             return r.ReadToEnd();
         }
         catch { return ""; }

@@ -417,7 +417,7 @@ public sealed class UploadViewModel : TransferViewModelBase
         foreach (var old in LoadMru())
             if (!ordered.Contains(old, StringComparer.OrdinalIgnoreCase) && ordered.Count < FolderMruMax)
                 ordered.Add(old);
-        TransferViewModelBase.SaveStr("UploadFolderMRU", string.Join("|", ordered.Take(FolderMruMax)));
+        SaveStr("UploadFolderMRU", string.Join("|", ordered.Take(FolderMruMax)));
     }
 
     /// <summary>파일 하나를 고르게 해 그 파일이 있는 폴더를 돌려준다(취소면 null).</summary>
